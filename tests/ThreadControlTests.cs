@@ -23,7 +23,7 @@ public unsafe class ThreadControlTests
     static bool ExitStatus(int i) { bool b; Tc.GetExitStatus(i, &b); return b; }
     static Thread Worker(int i) { Thread t = null; Tc.GetThread(i, ref t); return t; }
 
-    // Runs body on another thread while that thread holds a lock taken by acquire.
+    // Runs body on this thread while another thread holds the lock that acquire takes.
     static void WhileHeldElsewhere(Func<bool> acquire, Action release, Action body)
     {
         var held = new ManualResetEventSlim();
