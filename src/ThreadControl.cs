@@ -34,14 +34,16 @@ public partial class ThreadControl : IDisposable
     public static  int TC_REOPEN_THREAD_DIE_TIMEOUT_S = 2;
 
     /// <summary>
-    /// Values ending in _S are in seconds and are compared against elapsed TotalSeconds. Values
-    /// ending in _MS are passed straight to Monitor.TryEnter as milliseconds.
+    /// Values ending in _S are in seconds and are compared against elapsed TotalSeconds, or passed
+    /// to Monitor.TryEnter times 1000. Values ending in _MS are passed straight to Monitor.TryEnter
+    /// as milliseconds.
     /// </summary>
     public static  int TC_MAX_FN_TIMEOUT_S = 600;
 
     //  Singleton instance
 
     private static ThreadControl instance = null;
+    private static readonly object instanceLock = new Object();
 
     // Thread local variables
     private object globalLock;
@@ -177,6 +179,8 @@ public partial class ThreadControl : IDisposable
             this.printStringResult = null;
 
             initialized = false;
+            if (instance == this)
+                instance = null;
         }
     }
 
@@ -197,12 +201,15 @@ public partial class ThreadControl : IDisposable
 
     public static tc_reply GetInstance(ref ThreadControl retVal)
     {
-        if (instance == null)
+        lock (instanceLock)
         {
-            instance = new ThreadControl();
-        }
+            if (instance == null)
+            {
+                instance = new ThreadControl();
+            }
 
-        retVal = instance;
+            retVal = instance;
+        }
 
         return tc_reply.TC_NO_ERROR;
     }
@@ -631,6 +638,8 @@ public partial class ThreadControl : IDisposable
             //  Reset DLL state
             initialized = false;
             this.dev_index = -1;
+            if (instance == this)
+                instance = null;
         }
     }
 
@@ -817,7 +826,7 @@ public partial class ThreadControl : IDisposable
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                     lockobj2 = instance.locks[index - 1];
 
-                int timeout2 = TC_CLOSE_SETUP_TIMEOUT_S;
+                int timeout2 = TC_CLOSE_SETUP_TIMEOUT_S * 1000;
 
                 if (!Monitor.TryEnter(lockobj2, timeout2))
                     return tc_reply.TC_ERR_LOCK_FAILURE_CLOSE;
@@ -1030,7 +1039,7 @@ public partial class ThreadControl : IDisposable
 
             //  Lock the device
 
-            int timeToExit = TC_OPEN_THREAD_SETUP_TIMEOUT_S;
+            int timeToExit = TC_OPEN_THREAD_SETUP_TIMEOUT_S * 1000;
 
             if (!Monitor.TryEnter(lockobj, timeToExit))
                 return tc_reply.TC_ERR_LOCK_FAILURE_REOPEN;

@@ -56,6 +56,11 @@ public unsafe class ThreadControlTests
     {
         Assert.Equal(tc_reply.TC_NO_ERROR, ThreadControl.Initialize(2));
         Thread[] workers = { Worker(1), Worker(2) };
+        object device1 = null;
+        Tc.GetLockRef(1, ref device1);
+        var held = new ManualResetEventSlim();
+        new Thread(() => { lock (device1) { held.Set(); Thread.Sleep(200); } }).Start();
+        held.Wait();    // the close of device 1 must wait for its lock, not give up
 
         Assert.Equal(tc_reply.TC_NO_ERROR, ThreadControl.DeInitialize());
 
@@ -204,24 +209,32 @@ public unsafe class ThreadControlTests
         finally { AppDomain.Unload(domain); }
     }
 
+    // Reads the freed object, then initializes again on the singleton that replaces it.
     static void FreeMembersThenRead()
     {
-        Tc.FreeMembers();
-        AppDomain.CurrentDomain.SetData("result", Tc.GetDeviceIndex() + " " + MaxDevices(out tc_reply reply) + " " + reply);
+        ThreadControl tc = Tc;
+        int n;
+        tc.FreeMembers();
+        string read = tc.GetDeviceIndex() + " " + tc.GetMaxDevices(&n) + " " + n;
+        AppDomain.CurrentDomain.SetData("result", read + " " + ThreadControl.Initialize(1) + " " + Enabled(1));
+        ThreadControl.DeInitialize();
     }
 
     static void DisposeTwiceThenRead()
     {
-        Tc.Dispose();
-        Tc.Dispose();
-        MaxDevices(out tc_reply reply);
-        AppDomain.CurrentDomain.SetData("result", reply);
+        ThreadControl tc = Tc;
+        int n;
+        tc.Dispose();
+        tc.Dispose();
+        string read = tc.GetMaxDevices(&n) + " " + n;
+        AppDomain.CurrentDomain.SetData("result", read + " " + ThreadControl.Initialize(1) + " " + Enabled(1));
+        ThreadControl.DeInitialize();
     }
 
     [Fact]
-    public void Teardown_ActsOnceWhileInitializedAndLeavesTheSingletonUninitialized()
+    public void Teardown_ActsOnceWhileInitializedAndLetsInitializeStartAgain()
     {
-        Assert.Equal("-1 0 TC_ERR_UNINITLIALIZED", InFreshDomain(FreeMembersThenRead));
-        Assert.Equal(tc_reply.TC_ERR_UNINITLIALIZED, InFreshDomain(DisposeTwiceThenRead));
+        Assert.Equal("-1 TC_ERR_UNINITLIALIZED 0 TC_NO_ERROR True", InFreshDomain(FreeMembersThenRead));
+        Assert.Equal("TC_ERR_UNINITLIALIZED 0 TC_NO_ERROR True", InFreshDomain(DisposeTwiceThenRead));
     }
 }
