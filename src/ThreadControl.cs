@@ -747,7 +747,7 @@ public partial class ThreadControl : IDisposable
                     {
                         break;
                     }
-                    Module1.Sleep(10);
+                    Thread.Sleep(10);
                     if (!temp)
                         break;
                 }
@@ -898,7 +898,7 @@ public partial class ThreadControl : IDisposable
                         timed_out = true;
                         break;
                     }
-                    Module1.Sleep(10);
+                    Thread.Sleep(10);
                     if (!local_bool && !thread_alive && exit_status)
                         break;
                 }
@@ -1009,7 +1009,7 @@ public partial class ThreadControl : IDisposable
                         {
                             break;
                         }
-                        Module1.Sleep(10);
+                        Thread.Sleep(10);
                     if (!refIndex.IsAlive)
                         break;
                 }
@@ -1101,7 +1101,7 @@ public partial class ThreadControl : IDisposable
                 {
                     break;
                 }
-                Module1.Sleep(10);
+                Thread.Sleep(10);
                 if (!temp)
                     break;
             }
@@ -1159,7 +1159,7 @@ public partial class ThreadControl : IDisposable
                 {
                     break;
                 }
-                Module1.Sleep(10);
+                Thread.Sleep(10);
                 if (!temp)
                     break;
             }
