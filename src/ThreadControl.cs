@@ -233,13 +233,13 @@ public partial class ThreadControl : IDisposable
 
         if (maxDevices >= 1 && maxDevices <= MAX_DEVICES)
         {
-            int itt;
+            int opened;
 
             if (initialized)
                 DeInitialize();
             initialized = true;
 
-            itt = 0;
+            opened = 0;
             //  Initialize function pointer references starting at 1 (0 is special)
 
             for (int c = 1; c <= maxDevices; c++)
@@ -251,14 +251,14 @@ public partial class ThreadControl : IDisposable
                     if (c <= MAX_DEVICES)
                         instance_temp.dev_index = c;
 
-                    ++itt;
+                    ++opened;
                     global_max_devices = c;
                 }
             }
 
             // dev_index 0 is the SEL_ALL_DEVICES value. If no device opened at all, initialized is
             // cleared so later calls report that the DLL is uninitialized.
-            if (itt > 0)
+            if (opened > 0)
                 instance_temp.dev_index = 0;
             else
                 initialized = false;
@@ -656,17 +656,17 @@ public partial class ThreadControl : IDisposable
 
             //  Check enabled state. If a device is already open, do nothing. The init state must also agree.
 
-            bool local_bool = false;
-            bool local_bool2 = false;
+            bool is_enabled = false;
+            bool is_init = false;
             if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                local_bool = instance.enabled[index - 1];
+                is_enabled = instance.enabled[index - 1];
 
             if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                local_bool2 = instance.init[index - 1];
+                is_init = instance.init[index - 1];
 
             // An open is attempted only when both enabled and init are false. A half-set state
             // falls through to TC_ERR_ALREADY_IN_STATE.
-            if (!local_bool && !local_bool2)
+            if (!is_enabled && !is_init)
             {
                 //  Set key objects
 
@@ -686,10 +686,10 @@ public partial class ThreadControl : IDisposable
 
                 //  Create new thread
 
-                Thread threadnew = new Thread(new ParameterizedThreadStart(ThreadProc));
+                Thread new_thread = new Thread(new ParameterizedThreadStart(ThreadProc));
 
-                if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES && threadnew != null)
-                    instance.threads[index - 1] = threadnew;
+                if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES && new_thread != null)
+                    instance.threads[index - 1] = new_thread;
                 // Stop and exit status are cleared before Start, so the new worker never sees
                 // flags left over from a previous thread on this index.
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
@@ -697,7 +697,7 @@ public partial class ThreadControl : IDisposable
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                     instance.exitStatus[index - 1] = false;
 
-                threadnew.Start(index);
+                new_thread.Start(index);
 
                 //  Fill the function call storage of the instance
 
@@ -731,7 +731,7 @@ public partial class ThreadControl : IDisposable
                 DateTime now = DateTime.Now;
                 DateTime now2=DateTime.Now;
                 TimeSpan total = new TimeSpan();
-                bool temp = false;
+                bool pending = false;
 
                 // Polls every 10 ms and treats a cleared request flag as the worker's answer. The
                 // limit only applies while the request is still pending. The loop always sleeps at
@@ -739,21 +739,21 @@ public partial class ThreadControl : IDisposable
                 for (;;)
                 {
                     if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                        temp = instance.requests[index - 1];
+                        pending = instance.requests[index - 1];
 
                     now2 = DateTime.Now;
                     total = now2 - now;
-                    if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && temp)
+                    if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                     {
                         break;
                     }
                     Thread.Sleep(10);
-                    if (!temp)
+                    if (!pending)
                         break;
                 }
 
                 //  Try to determine if the thread crashed
-                if (temp)
+                if (pending)
                 {
                     // The request was never picked up within TC_OPEN_THREAD_SETUP_TIMEOUT_S
                     // seconds. The worker is treated as hung: it is aborted and replaced through a
@@ -812,23 +812,23 @@ public partial class ThreadControl : IDisposable
         {
             //  Check enabled state. If a device exists and was properly opened, then it can be closed
 
-            bool temp23 = false;
+            bool is_init = false;
 
             // Only an index whose open completed, with init true, is sent a close. Others return a
             // warning and nothing changes.
             if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                temp23 = instance.init[index - 1];
+                is_init = instance.init[index - 1];
 
-            if (temp23)
+            if (is_init)
             {
-                object lockobj2 = null;
+                object lockobj = null;
 
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                    lockobj2 = instance.locks[index - 1];
+                    lockobj = instance.locks[index - 1];
 
-                int timeout2 = TC_CLOSE_SETUP_TIMEOUT_S * 1000;
+                int timeout = TC_CLOSE_SETUP_TIMEOUT_S * 1000;
 
-                if (!Monitor.TryEnter(lockobj2, timeout2))
+                if (!Monitor.TryEnter(lockobj, timeout))
                     return tc_reply.TC_ERR_LOCK_FAILURE_CLOSE;
 
                 //  Fill the function call storage of the instance
@@ -857,32 +857,32 @@ public partial class ThreadControl : IDisposable
 
                 //  Request a pulse
 
-                Monitor.Pulse(lockobj2);
+                Monitor.Pulse(lockobj);
 
                 //  Release lock. Target thread is free to start running by acquiring lock.
 
-                Monitor.Exit(lockobj2);
+                Monitor.Exit(lockobj);
 
                 //  Wait for the request to finish, the thread to exit and the exit status to be set, or raise a timeout.
 
                 DateTime now = DateTime.Now;
                 DateTime now2 = DateTime.Now;
                 TimeSpan total = new TimeSpan();
-                Thread temp = null;
-                bool local_bool = true;
+                Thread thread = null;
+                bool pending = true;
                 bool thread_alive = true;
                 bool exit_status = true;
                 bool timed_out = false;
 
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                    temp = instance.threads[index - 1];
+                    thread = instance.threads[index - 1];
 
                 for (;;)
                 {
                     if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                        local_bool = instance.requests[index - 1];
+                        pending = instance.requests[index - 1];
 
-                    thread_alive = temp.IsAlive;
+                    thread_alive = thread.IsAlive;
 
                     if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                         exit_status = instance.exitStatus[index - 1];
@@ -893,13 +893,13 @@ public partial class ThreadControl : IDisposable
                     // cleared, the worker thread has ended, and the exit status was set to true.
                     // If any of them is still missing after 60 seconds, the wait stops and the
                     // forced reset below runs.
-                    if (total.TotalSeconds >= 60 && (local_bool || thread_alive || !exit_status))
+                    if (total.TotalSeconds >= 60 && (pending || thread_alive || !exit_status))
                     {
                         timed_out = true;
                         break;
                     }
                     Thread.Sleep(10);
-                    if (!local_bool && !thread_alive && exit_status)
+                    if (!pending && !thread_alive && exit_status)
                         break;
                 }
 
@@ -910,10 +910,10 @@ public partial class ThreadControl : IDisposable
                 {
                     //  Thread did not stop in time: abort it and reset the device state
 
-                    temp.Abort();
+                    thread.Abort();
 
-                    if (lockobj2 is IDisposable)
-                        ((IDisposable)lockobj2).Dispose();
+                    if (lockobj is IDisposable)
+                        ((IDisposable)lockobj).Dispose();
 
                     instance.CreateNewLockObject(index);
 
@@ -935,7 +935,7 @@ public partial class ThreadControl : IDisposable
 
                 //  Need to re-acquire lock
 
-                if (!Monitor.TryEnter(lockobj2, timeout2))
+                if (!Monitor.TryEnter(lockobj, timeout))
                     return tc_reply.TC_ERR_LOCK_FAILURE_CLOSE;
 
                 //  Check return reply
@@ -963,7 +963,7 @@ public partial class ThreadControl : IDisposable
                 }
                 // The lock was re-acquired above, so it is released on both the success path and
                 // the other-reply path.
-                Monitor.Exit(lockobj2);     //We need an exit either way
+                Monitor.Exit(lockobj);     //We need an exit either way
                 return retVal;
             }
             else
@@ -984,21 +984,21 @@ public partial class ThreadControl : IDisposable
         {
             //  Abort thread directly, don't attempt to stop gracefully
 
-            Thread refIndex = null;
+            Thread thread = null;
 
             if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                refIndex = instance.threads[index - 1];
+                thread = instance.threads[index - 1];
 
-            if (refIndex == null)
+            if (thread == null)
                 return tc_reply.TC_ERR_FORCED_CLOSE_THREAD_NULL;
 
-            refIndex.Abort();
+            thread.Abort();
 
             DateTime now = DateTime.Now;
             DateTime now2 = DateTime.Now;
             TimeSpan total = new TimeSpan();
 
-            if (refIndex.IsAlive)
+            if (thread.IsAlive)
             {
                 //  Wait either for thread termination or timeout
                 for (;;)
@@ -1010,7 +1010,7 @@ public partial class ThreadControl : IDisposable
                             break;
                         }
                         Thread.Sleep(10);
-                    if (!refIndex.IsAlive)
+                    if (!thread.IsAlive)
                         break;
                 }
             }
@@ -1046,12 +1046,12 @@ public partial class ThreadControl : IDisposable
 
             //  Create new thread
 
-            Thread threadnew = new Thread(new ParameterizedThreadStart(ThreadProc));
+            Thread new_thread = new Thread(new ParameterizedThreadStart(ThreadProc));
 
-            if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES && threadnew != null)
-                instance.threads[index - 1] = threadnew;
+            if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES && new_thread != null)
+                instance.threads[index - 1] = new_thread;
 
-            threadnew.Start(index);
+            new_thread.Start(index);
 
             //  Access FuncCall, take care of close now
 
@@ -1088,26 +1088,26 @@ public partial class ThreadControl : IDisposable
             now = DateTime.Now;
             now2 = DateTime.Now;
             total = new TimeSpan();
-            bool temp = false;
+            bool pending = false;
 
             for (;;)
             {
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                    temp = instance.requests[index - 1];
+                    pending = instance.requests[index - 1];
 
                 now2 = DateTime.Now;
                 total = now2 - now;
-                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && temp)
+                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                 {
                     break;
                 }
                 Thread.Sleep(10);
-                if (!temp)
+                if (!pending)
                     break;
             }
 
             // The new worker did not answer the close, so the reopen is not attempted.
-            if (temp)
+            if (pending)
                 return tc_reply.TC_ERR_RESPONSE_FAILURE;
 
             //  Grab lock again
@@ -1145,28 +1145,28 @@ public partial class ThreadControl : IDisposable
             now = DateTime.Now;
             now2 = DateTime.Now;
             total = new TimeSpan();
-            temp = false;
-            bool temp2 = false;
+            pending = false;
+            bool reply_failed = false;
 
             for (;;)
             {
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                    temp = instance.requests[index - 1];
+                    pending = instance.requests[index - 1];
 
                 now2 = DateTime.Now;
                 total = now2 - now;
-                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && temp)
+                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                 {
                     break;
                 }
                 Thread.Sleep(10);
-                if (!temp)
+                if (!pending)
                     break;
             }
-            if (temp)
+            if (pending)
             {
                 // Set back before woopsing out of the function
-                temp2 = true;
+                reply_failed = true;
             }
 
             //  Check return reply
@@ -1175,7 +1175,7 @@ public partial class ThreadControl : IDisposable
 
             // The reopen request was never picked up. The reply read above is still the default
             // value and is not returned.
-            if (temp2)
+            if (reply_failed)
                 return tc_reply.TC_ERR_FORCED_CLOSE_REPLY_FAILED;
 
             //  Grab lock again
@@ -1197,14 +1197,14 @@ public partial class ThreadControl : IDisposable
                     instance.stops[index - 1] = true;
 
                 //  Pulse again
-                refIndex = null;
+                thread = null;
                 // On a failed reopen, the new worker is stopped, aborted and pulsed. The index is
                 // left with init and enabled false.
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
-                    refIndex = instance.threads[index - 1];
+                    thread = instance.threads[index - 1];
 
-                if (refIndex != null)
-                    refIndex.Abort(); 
+                if (thread != null)
+                    thread.Abort(); 
 
                 Monitor.Pulse(lockobj);
             }
