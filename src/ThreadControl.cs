@@ -79,11 +79,11 @@ public partial class ThreadControl : IDisposable
         public unsafe FuncCall()
         {
             this.funcId = -1;
-            this.param5 = (void*)0;
-            this.param4 = (void*)0;
-            this.param3 = (void*)0;
-            this.param2 = (void*)0;
-            this.param1 = (void*)0;
+            this.param5 = null;
+            this.param4 = null;
+            this.param3 = null;
+            this.param2 = null;
+            this.param1 = null;
             this.result = tc_reply.TC_REPLY_DEFAULT;
         }
     }
@@ -706,11 +706,11 @@ public partial class ThreadControl : IDisposable
                     data_obj = instance.funcData[index - 1];
 
                 data_obj.funcId         = 1;
-                data_obj.param1         = (void*)0;
-                data_obj.param2         = (void*)0;
-                data_obj.param3         = (void*)0;
-                data_obj.param4         = (void*)0;
-                data_obj.param5         = (void*)0;
+                data_obj.param1         = null;
+                data_obj.param2         = null;
+                data_obj.param3         = null;
+                data_obj.param4         = null;
+                data_obj.param5         = null;
                 data_obj.result         = tc_reply.TC_REPLY_DEFAULT;
 
                 //  Put the request to run.
@@ -839,11 +839,11 @@ public partial class ThreadControl : IDisposable
                     data_obj = instance.funcData[index - 1];
 
                 data_obj.funcId = 2;
-                data_obj.param1 = (void*)0;
-                data_obj.param2 = (void*)0;
-                data_obj.param3 = (void*)0;
-                data_obj.param4 = (void*)0;
-                data_obj.param5 = (void*)0;
+                data_obj.param1 = null;
+                data_obj.param2 = null;
+                data_obj.param3 = null;
+                data_obj.param4 = null;
+                data_obj.param5 = null;
                 data_obj.result = tc_reply.TC_REPLY_DEFAULT;
 
                 //  Put the request to run. (Stop must go through as true)
@@ -1063,11 +1063,11 @@ public partial class ThreadControl : IDisposable
             // Closing first means the new worker starts from a closed device, even if the hung
             // thread had left it open.
             data_obj.funcId         = 2;       //Close instance in case it's already in service and somebody else has it open 
-            data_obj.param1         = (void*)0;
-            data_obj.param2         = (void*)0;
-            data_obj.param3         = (void*)0;
-            data_obj.param4         = (void*)0;
-            data_obj.param5         = (void*)0;
+            data_obj.param1         = null;
+            data_obj.param2         = null;
+            data_obj.param3         = null;
+            data_obj.param4         = null;
+            data_obj.param5         = null;
             data_obj.result         = tc_reply.TC_REPLY_DEFAULT;
 
             //  Put the request to run.
@@ -1120,11 +1120,11 @@ public partial class ThreadControl : IDisposable
                 data_obj = instance.funcData[index - 1];
 
             data_obj.funcId         = 1;
-            data_obj.param1         = (void*)0;
-            data_obj.param2         = (void*)0;
-            data_obj.param3         = (void*)0;
-            data_obj.param4         = (void*)0;
-            data_obj.param5         = (void*)0;
+            data_obj.param1         = null;
+            data_obj.param2         = null;
+            data_obj.param3         = null;
+            data_obj.param4         = null;
+            data_obj.param5         = null;
             data_obj.result         = tc_reply.TC_REPLY_DEFAULT;
 
             //  Put the request to run.
