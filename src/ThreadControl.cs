@@ -227,8 +227,7 @@ public partial class ThreadControl : IDisposable
         if (GetInstance(ref instance_temp) != tc_reply.TC_NO_ERROR)
             return tc_reply.TC_ERR_INSTANCE_FAIL;
 
-        int timeout = TC_INIT_TIMEOUT_MS;
-        if (!Monitor.TryEnter(instance_temp.globalLock, timeout))
+        if (!Monitor.TryEnter(instance_temp.globalLock, TC_INIT_TIMEOUT_MS))
             return tc_reply.TC_ERR_INIT_TIMEOUT;
 
         if (maxDevices >= 1 && maxDevices <= MAX_DEVICES)
@@ -283,9 +282,7 @@ public partial class ThreadControl : IDisposable
         if (instance == null)
             return tc_reply.TC_NO_ERROR;
 
-        int timeout = TC_INIT_TIMEOUT_MS;
-
-        if (!Monitor.TryEnter(instance.globalLock, timeout))
+        if (!Monitor.TryEnter(instance.globalLock, TC_INIT_TIMEOUT_MS))
             return tc_reply.TC_ERR_DEINIT_TIMEOUT;
 
         if (initialized)
@@ -320,8 +317,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetGracefulCancelFlag([MarshalAs(UnmanagedType.U1)] bool   value)
     {
-        int timeout = TC_REQUEST_LOCK_TIMEOUT_MS;
-        if (!Monitor.TryEnter(this.cancelLock, timeout))
+        if (!Monitor.TryEnter(this.cancelLock, TC_REQUEST_LOCK_TIMEOUT_MS))
             return tc_reply.TC_ERR_LOCK_TIMEOUT;
 
         this.cancel_flag = value;
@@ -333,8 +329,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetGracefulCancelFlag(bool* value)
     {
-        int timeout = TC_REQUEST_LOCK_TIMEOUT_MS;
-        if (!Monitor.TryEnter(this.cancelLock, timeout))
+        if (!Monitor.TryEnter(this.cancelLock, TC_REQUEST_LOCK_TIMEOUT_MS))
             return tc_reply.TC_ERR_LOCK_TIMEOUT;
 
         *value = this.cancel_flag;
@@ -677,11 +672,11 @@ public partial class ThreadControl : IDisposable
 
                 //  Lock the device
 
-                int timeToExit = TC_OPEN_LOCK_TIMEOUT_MS;
+                int timeout = TC_OPEN_LOCK_TIMEOUT_MS;
 
                 // If the device lock is busy for longer than TC_OPEN_LOCK_TIMEOUT_MS, no thread is
                 // created and no state changes.
-                if (!Monitor.TryEnter(lockobj, timeToExit))
+                if (!Monitor.TryEnter(lockobj, timeout))
                     return tc_reply.TC_ERR_LOCK_FAILURE_OPEN;
 
                 //  Create new thread
@@ -728,9 +723,7 @@ public partial class ThreadControl : IDisposable
 
                 //  Monitor request to clear. Timeout
 
-                DateTime now = DateTime.Now;
-                DateTime now2=DateTime.Now;
-                TimeSpan total = new TimeSpan();
+                DateTime start = DateTime.Now;
                 bool pending = false;
 
                 // Polls every 10 ms and treats a cleared request flag as the worker's answer. The
@@ -741,9 +734,7 @@ public partial class ThreadControl : IDisposable
                     if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                         pending = instance.requests[index - 1];
 
-                    now2 = DateTime.Now;
-                    total = now2 - now;
-                    if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
+                    if ((DateTime.Now - start).TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                     {
                         break;
                     }
@@ -763,7 +754,7 @@ public partial class ThreadControl : IDisposable
                 else
                 {
                     //  Grab lock again
-                    if (!Monitor.TryEnter(lockobj, timeToExit))
+                    if (!Monitor.TryEnter(lockobj, timeout))
                         return tc_reply.TC_ERR_LOCK_FAILURE_OPEN;
 
                     //  Check return reply
@@ -865,9 +856,7 @@ public partial class ThreadControl : IDisposable
 
                 //  Wait for the request to finish, the thread to exit and the exit status to be set, or raise a timeout.
 
-                DateTime now = DateTime.Now;
-                DateTime now2 = DateTime.Now;
-                TimeSpan total = new TimeSpan();
+                DateTime start = DateTime.Now;
                 Thread thread = null;
                 bool pending = true;
                 bool thread_alive = true;
@@ -887,13 +876,11 @@ public partial class ThreadControl : IDisposable
                     if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                         exit_status = instance.exitStatus[index - 1];
 
-                    now2 = DateTime.Now;
-                    total = now2 - now;
                     // The close succeeds only when three things hold together: the request flag is
                     // cleared, the worker thread has ended, and the exit status was set to true.
                     // If any of them is still missing after 60 seconds, the wait stops and the
                     // forced reset below runs.
-                    if (total.TotalSeconds >= 60 && (pending || thread_alive || !exit_status))
+                    if ((DateTime.Now - start).TotalSeconds >= 60 && (pending || thread_alive || !exit_status))
                     {
                         timed_out = true;
                         break;
@@ -994,18 +981,14 @@ public partial class ThreadControl : IDisposable
 
             thread.Abort();
 
-            DateTime now = DateTime.Now;
-            DateTime now2 = DateTime.Now;
-            TimeSpan total = new TimeSpan();
+            DateTime start = DateTime.Now;
 
             if (thread.IsAlive)
             {
                 //  Wait either for thread termination or timeout
                 for (;;)
                 {
-                        now2 = DateTime.Now;
-                        total = now2 - now;
-                        if (total.TotalSeconds >= TC_REOPEN_THREAD_DIE_TIMEOUT_S)
+                        if ((DateTime.Now - start).TotalSeconds >= TC_REOPEN_THREAD_DIE_TIMEOUT_S)
                         {
                             break;
                         }
@@ -1039,9 +1022,7 @@ public partial class ThreadControl : IDisposable
 
             //  Lock the device
 
-            int timeToExit = TC_OPEN_THREAD_SETUP_TIMEOUT_S * 1000;
-
-            if (!Monitor.TryEnter(lockobj, timeToExit))
+            if (!Monitor.TryEnter(lockobj, TC_OPEN_THREAD_SETUP_TIMEOUT_S * 1000))
                 return tc_reply.TC_ERR_LOCK_FAILURE_REOPEN;
 
             //  Create new thread
@@ -1085,9 +1066,7 @@ public partial class ThreadControl : IDisposable
 
             //  Monitor request to clear. Timeout
 
-            now = DateTime.Now;
-            now2 = DateTime.Now;
-            total = new TimeSpan();
+            start = DateTime.Now;
             bool pending = false;
 
             for (;;)
@@ -1095,9 +1074,7 @@ public partial class ThreadControl : IDisposable
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                     pending = instance.requests[index - 1];
 
-                now2 = DateTime.Now;
-                total = now2 - now;
-                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
+                if ((DateTime.Now - start).TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                 {
                     break;
                 }
@@ -1142,31 +1119,21 @@ public partial class ThreadControl : IDisposable
 
             //  Monitor request to clear. Timeout
 
-            now = DateTime.Now;
-            now2 = DateTime.Now;
-            total = new TimeSpan();
+            start = DateTime.Now;
             pending = false;
-            bool reply_failed = false;
 
             for (;;)
             {
                 if (instance != null && index - 1 >= 0 && index - 1 <= MAX_DEVICES)
                     pending = instance.requests[index - 1];
 
-                now2 = DateTime.Now;
-                total = now2 - now;
-                if (total.TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
+                if ((DateTime.Now - start).TotalSeconds >= TC_OPEN_THREAD_SETUP_TIMEOUT_S && pending)
                 {
                     break;
                 }
                 Thread.Sleep(10);
                 if (!pending)
                     break;
-            }
-            if (pending)
-            {
-                // Set back before woopsing out of the function
-                reply_failed = true;
             }
 
             //  Check return reply
@@ -1175,7 +1142,7 @@ public partial class ThreadControl : IDisposable
 
             // The reopen request was never picked up. The reply read above is still the default
             // value and is not returned.
-            if (reply_failed)
+            if (pending)
                 return tc_reply.TC_ERR_FORCED_CLOSE_REPLY_FAILED;
 
             //  Grab lock again
