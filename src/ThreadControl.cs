@@ -258,7 +258,7 @@ public partial class ThreadControl : IDisposable
             // dev_index 0 is the SEL_ALL_DEVICES value. If no device opened at all, initialized is
             // cleared so later calls report that the DLL is uninitialized.
             if (opened > 0)
-                instance_temp.dev_index = 0;
+                instance_temp.dev_index = SEL_ALL_DEVICES;
             else
                 initialized = false;
 

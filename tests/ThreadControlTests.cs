@@ -43,7 +43,7 @@ public unsafe class ThreadControlTests
             Assert.Equal(tc_reply.TC_NO_ERROR, ThreadControl.Initialize(3));
             Assert.Equal(3, MaxDevices(out tc_reply reply));
             Assert.Equal(tc_reply.TC_NO_ERROR, reply);
-            Assert.Equal(0, Tc.GetDeviceIndex());
+            Assert.Equal(ThreadControl.SEL_ALL_DEVICES, Tc.GetDeviceIndex());
             for (int i = 1; i <= 3; i++)
                 Assert.True(Init(i) && Enabled(i) && Worker(i).IsAlive, "device " + i);
             Assert.False(Init(4) || Enabled(4));
